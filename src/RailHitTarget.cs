@@ -1,0 +1,1 @@
+using UnityEngine;namespace NorlaLia{public enum RailTargetKind:byte{Rail,Cart,Plank}}
