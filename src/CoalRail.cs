@@ -158,10 +158,10 @@ namespace NorlaLia
         private static bool IngredientPrefix(ItemPerWorldDataSO __instance, ref ItemDataSO __result, string __0)
         {
             if (__instance == null || !__instance.name.StartsWith("SYRIVIOIngredient_", StringComparison.Ordinal)) return true;
-            // The 14 is the length of "SYRIVIOIngredient_", the prefix that Ingredient puts on the
+            // The 18 is the length of "SYRIVIOIngredient_", the prefix that Ingredient puts on the
             // name; changing the prefix means changing this count too. Returning false skips the
             // game's own lookup for these placeholders.
-            __result = ItemManager.Instance == null ? null : RailRecipeMaterials.Resolve(ItemManager.Instance, __instance.name.Substring(14), __0); return false;
+            __result = ItemManager.Instance == null ? null : RailRecipeMaterials.Resolve(ItemManager.Instance, __instance.name.Substring(18), __0); return false;
         }
         private static bool NamePrefix(ItemDataSO __instance, ref string __result) { if (__instance == null || !IsProduct(__instance.itemID)) return true; __result = Label(__instance.itemID); return false; }
         /// <summary>
@@ -251,7 +251,7 @@ namespace NorlaLia
         public string GetInteractionText()
         {
             var state = RailPlugin.Instance?.ViewState; if (state == null) return "";
-            if (Kind == RailTargetKind.Track) return "Szyny górnicze — demontaż kilofem";
+            if (Kind == RailTargetKind.Rail) return "Szyny górnicze — demontaż kilofem";
             if (Kind == RailTargetKind.Plank) return "Deska — rozbiórka kilofem";
             var cart = state.Cart(Id); return cart == null ? "" : (cart.Running ? "Zatrzymaj wagonik" : "Uruchom wagonik");
         }
@@ -259,7 +259,7 @@ namespace NorlaLia
         {
             var state = RailPlugin.Instance?.ViewState; if (state == null) return "";
             CargoStore cargo = null; float health = 1f; string status = "";
-            if (Kind == RailTargetKind.Track) health = state.Track(Id)?.Health ?? 1f;
+            if (Kind == RailTargetKind.Rail) health = state.Track(Id)?.Health ?? 1f;
             else if (Kind == RailTargetKind.Plank) health = state.Plank(Id)?.Health ?? 1f;
             else { var c = state.Cart(Id); if (c != null) { cargo = c.Cargo; health = c.Health; status = c.Running ? "W ruchu" : c.StopReason; } }
             // Rounds up, so 0.004 shows 1% and 0.994 shows 100%. Missing state shows 100%.
@@ -277,7 +277,7 @@ namespace NorlaLia
         {
             var plugin = RailPlugin.Instance; if (plugin == null || !player.isLocalPlayer || !plugin.Gameplay) return;
             // Tracks and planks do nothing here; they are handled through CmdTap.
-            if (Kind == RailTargetKind.Cart) plugin.Net.Send(ActionKind.Cart, Id, null, 0, default(Vector3), 0f);
+            if (Kind == RailTargetKind.Cart) plugin.Net.Send(ActionKind.Start, Id, null, 0, default(Vector3), 0f);
         }
         public void CmdTap(FirstPersonController owner, Vector3 position, Vector3 direction, float damage)
         {
@@ -285,7 +285,7 @@ namespace NorlaLia
             float strength = owner.PlayerStats.DigStrength.Value;
             // Damage is sent divided by dig strength, so 30 damage at strength 2 sends 15. A
             // strength of zero or less sends 1.
-            RailPlugin.Instance?.Net.Send(ActionKind.Destroy, Id, null, 0, position, strength > 0 ? damage / strength : 1f);
+            RailPlugin.Instance?.Net.Send(ActionKind.Hit, Id, null, 0, position, strength > 0 ? damage / strength : 1f);
         }
     }
 }

@@ -72,7 +72,7 @@ namespace NorlaLia
             if (target == null || target.Kind != RailTargetKind.Cart || p.LocalPlayer.PlayerEquipment.HasCarriable() ||
                 p.LocalPlayer.PlayerEquipment.CurrentEquippedItem is DiggingTool || RailCrafting.IsProduct(p.SelectedItem)) return true;
             // The item is sent as null when the selected item is not a resource.
-            if (_Obj) p.Net.Send(ActionKind.Unload, target.Id, p.Bridge.IsResource(p.SelectedItem) ? p.SelectedItem : null, 10000);
+            if (_Obj) p.Net.Send(ActionKind.Withdraw, target.Id, p.Bridge.IsResource(p.SelectedItem) ? p.SelectedItem : null, 10000);
             return false;
         }
 
@@ -99,7 +99,7 @@ namespace NorlaLia
         {
             if (Time.unscaledTime < nextLoad) return;
             nextLoad = Time.unscaledTime + 0.12f;
-            p.Net.Send(ActionKind.Load, target.Id, p.SelectedItem, p.LocalPlayer.PlayerEquipment.CurrentSlot);
+            p.Net.Send(ActionKind.Deposit, target.Id, p.SelectedItem, p.LocalPlayer.PlayerEquipment.CurrentSlot);
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ namespace NorlaLia
             Net.ResetClient(); Net.ResetServer(); nextHit.Clear(); nextOperation.Clear(); recoveries.Clear();
         }
         private void OnGUI() { hud?.Draw(); }
-        private void OnDestroy() { ClearSession(); Net.Dispose(); Visuals.Dispose(); harmony?.UnpatchSelf(); Instance = null; }
+        private void OnDestroy() { ClearSession(); Net.Dispose(); Visuals.Dispose(); harmony?.UnpatchAll(Id); Instance = null; }
 
         /// <summary>
         /// The slot must be the equipped one, and the equipment and the inventory must agree on the
