@@ -689,7 +689,8 @@ namespace UnityEngine
             foreach (var g in Object.live.OfType<GameObject>().Where(g => g.tr.par == null).OrderBy(g => g.id).ToList()) Object.DestroyNow(g);
             foreach (var o in Object.live) o.dying = o.destroyed = true;
             Object.live.Clear(); behaviours.Clear(); GUI.Drawn.Clear();
-            Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0; Time.frameCount = 0;
+            // Time keeps running, as it never goes backwards within a Unity process.
+            Time.deltaTime = Time.unscaledDeltaTime = 0;
             SceneManager.active = new Scene { name = "Menu", handle = 1 };
         }
     }
