@@ -399,7 +399,7 @@ public class InputManager : MonoBehaviour
     public static InputManager Instance { get; private set; }
     public InputState CurrentInputState = InputState.Gameplay;
     public class InputAction { public bool Pressed; public bool IsPressed() => Pressed; }
-    public class PlayerActions { public readonly InputAction PrimaryAction = new InputAction(); public readonly InputAction SecondaryAction = new InputAction(); }
+    public class PlayerActions { public readonly InputAction PrimaryAction = new InputAction(); }
     public class InputActions { public readonly PlayerActions Player = new PlayerActions(); }
     public static readonly InputActions PlayerInputActions = new InputActions();
     private void Awake() { Instance = this; }

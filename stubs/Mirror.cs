@@ -24,7 +24,6 @@ public class NetworkWriter
     public NetworkWriter() => w = new BinaryWriter(stream, Encoding.UTF8);
     public void WriteByte(byte value) => w.Write(value);
     public void WriteInt(int value) => w.Write(value);
-    public void WriteULong(ulong value) => w.Write(value);
     public void WriteFloat(float value) => w.Write(value);
     public void WriteBool(bool value) => w.Write(value);
     // A flag byte tells null from a string.
@@ -40,7 +39,6 @@ public class NetworkReader
     public NetworkReader(byte[] bytes) => r = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8);
     public byte ReadByte() => r.ReadByte();
     public int ReadInt() => r.ReadInt32();
-    public ulong ReadULong() => r.ReadUInt64();
     public float ReadFloat() => r.ReadSingle();
     public bool ReadBool() => r.ReadBoolean();
     public string ReadString() => r.ReadBoolean() ? r.ReadString() : null;

@@ -179,7 +179,6 @@ namespace UnityEngine
             return M(r);
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p) / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
         // Gauss-Jordan with partial pivoting; a singular matrix gives the zero matrix.
         public Matrix4x4 inverse
@@ -258,9 +257,6 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
-        public static int FloorToInt(float v) => (int)Math.Floor(v);
-        public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8);
     }
 
     public struct Color
@@ -303,7 +299,6 @@ namespace UnityEngine
 
         public string name { get => GetName(); set => SetName(value); }
         public HideFlags hideFlags;
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public static bool operator ==(Object a, Object b)
         {
@@ -412,7 +407,6 @@ namespace UnityEngine
         }
         public Transform transform => tr;
         public int layer;
-        public bool activeSelf => active;
         public bool activeInHierarchy
         {
             get { for (Transform t = tr; t != null; t = t.par) if (!t.go.active) return false; return true; }
@@ -564,14 +558,11 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
         public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 lossyScale => par == null ? ls : Vector3.Scale(par.lossyScale, ls);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => kids.Count;
-        public Transform GetChild(int index) => kids[index];
         public Transform root { get { Transform t = this; while (t.par != null) t = t.par; return t; } }
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
@@ -579,9 +570,6 @@ namespace UnityEngine
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
         public void Rotate(Vector3 eulers) => lr = lr * Quaternion.Euler(eulers);
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Matrix4x4 localToWorldMatrix
         {
             get { Matrix4x4 m = Matrix4x4.TRS(lp, lr, ls); return par == null ? m : par.localToWorldMatrix * m; }

@@ -111,7 +111,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~4, AllLayers = -1;
+        public const int DefaultRaycastLayers = ~4, AllLayers = -1;
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q) =>
             Object.live.OfType<Collider>().Where(c => !c.destroyed && c.enabled && c.gameObject.activeInHierarchy

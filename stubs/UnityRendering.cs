@@ -31,10 +31,8 @@ namespace UnityEngine
             RecalculateBounds();
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
         {
@@ -102,7 +100,6 @@ namespace UnityEngine
         // An unset colour reads as the shader's default (white) for its own properties, else black.
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : HasProperty(name) ? new Color(1, 1, 1) : new Color(0, 0, 0, 0);
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0;
         string MainColor => HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
         internal override Object CloneObject() => new Material(this) { hideFlags = hideFlags };
@@ -124,11 +121,6 @@ namespace UnityEngine
         Dictionary<string, Color> block = new Dictionary<string, Color>();
         public bool enabled = true;
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = value == null ? new Material[0] : (Material[])value.Clone(); }
-        public Material sharedMaterial
-        {
-            get => mats.Length == 0 ? null : mats[0];
-            set { if (mats.Length == 0) mats = new[] { value }; else { mats = (Material[])mats.Clone(); mats[0] = value; } }
-        }
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public void SetPropertyBlock(MaterialPropertyBlock properties) =>
             block = properties == null ? new Dictionary<string, Color>() : new Dictionary<string, Color>(properties.colors);
