@@ -121,9 +121,11 @@ public class JobTests
         var o = d.Outward(1);
         Assert.InRange(Math.Atan2(o.X, o.Z) * 180 / Math.PI, 32, 38);
 
-        string said = g.Run("look 2 1.6 3 270 40", "click", "wait 0.1", "box 6 0.5 4 1 1 1", "look 6 1.6 0 0 40", "click");
+        string said = g.Run("look 2 1.6 3 270 40", "click", "wait 0.1", "box 6 0.5 4 1 1 1", "look 6 1.6 0 0 40", "click", "wait 0.1",
+            "box 40 1 0 0.3 2 8", "look 40 3.6 -2 0 40", "click");
         Assert.Contains("Szyny przecinają istniejący tor", said);
         Assert.Contains("Przeszkoda na trasie wagonika", said);
+        Assert.Contains("Podłoże jest za wąskie na szyny", said);
         Assert.Equal(4, State.Rails.Count);
         Assert.Equal(2, Game.Count("STONERAIL_RAIL"));
     }
@@ -157,6 +159,7 @@ public class JobTests
             "slot 0", "look 20 4.6 -1 0 45", "click", "wait 0.1", "look 30 1.6 0 100 45", "click", "wait 0.1");
         Assert.Equal((new V3(20, 3, 0.6f), 0f), (State.Planks[0].Position, State.Planks[0].Yaw));
         Assert.Equal(90f, State.Planks[1].Yaw);
+        Assert.Contains("Postaw deskę na podłożu", g.Run("box 0 3 3 2 6 0.5", "look 0 1.6 0 0 0", "click", "wait 0.1"));
         // Without a plank over the gap the rail finds no ground; the next plank snaps to the first one's edge.
         Assert.Contains("Brak podłoża na trasie szyn", g.Run("slot 1", "look 20 4.6 -0.6 0 45", "click", "wait 0.1"));
         g.Run("slot 0", "look 20 4.6 0.1 0 45", "click", "wait 0.1");
