@@ -349,7 +349,7 @@ public class JobTests
         try
         {
             var said = joined.StandardOutput.ReadToEndAsync();
-            joined.StandardInput.Write(string.Join("\n", "wait 1.5", "give STONERAIL_RAIL 1", "give STONERAIL_CART 1", "wait 0.5", "slot 0", "look 0 1.6 0 0 40",
+            joined.StandardInput.Write(string.Join("\n", "wait 3", "give STONERAIL_RAIL 1", "give STONERAIL_CART 1", "wait 0.5", "slot 0", "look 0 1.6 0 0 40",
                 "click", "wait 0.5", "slot 1", "click", "wait 0.5", "look 0 1.6 0 0 30", "use", "wait 0.5", "rclick", "wait 0.5", "show") + "\n");
             joined.StandardInput.Close();
             bool running = false;
