@@ -160,8 +160,9 @@ public void Update()
   seen.Add(c.Id);RailSegment track=s.Track(c.Rail);if(track==null)continue;
   V3 tangent;V3 pos=track.Sample(c.Distance,out tangent);Vector3 wp=Convert3.Unity(pos),fwd=Convert3.Unity(tangent)*c.Direction;Quaternion q=Quaternion.LookRotation(fwd,Vector3.up);
   if(!objects.ContainsKey(c.Id)){var go=Cart(world.transform);go.transform.position=wp;go.transform.rotation=q;Target(go,RailTargetKind.Cart,c.Id);objects[c.Id]=new Record{Object=go,Kind=RailTargetKind.Cart};}
-  // Measured before moving; this distance drives the wheel spin.
-  var body=objects[c.Id];float delta=Vector3.Distance(body.Object.transform.position,wp);
+  // The gap measured before moving, times the share of it closed this frame, drives the wheel
+  // spin.
+  var body=objects[c.Id];float delta=Vector3.Distance(body.Object.transform.position,wp)*(NetworkServer.active?1:Mathf.Min(1,Time.deltaTime*20));
   // The host snaps to position; clients close 20× deltaTime of the gap per frame, capped at all of
   // it.
   body.Object.transform.position=NetworkServer.active?wp:Vector3.Lerp(body.Object.transform.position,wp,Mathf.Min(1,Time.deltaTime*20));
@@ -199,8 +200,8 @@ void PreviewPlacement()
   preview=plan.Item=="STONERAIL_CART"?Cart(null):ItemModel("STONERAIL_RAIL",null);preview.transform.position=plan.Position;preview.transform.rotation=Quaternion.Euler(0,plan.Yaw,0);
   if(plan.Item=="STONERAIL_CART"&&plan.Track!=0){var track=plugin.ViewState.Track(plan.Track);V3 tangent;V3 p=track.Sample(plan.Distance,out tangent);preview.transform.rotation=Quaternion.LookRotation(Convert3.Unity(tangent)*plan.Direction,Vector3.up);}
  }
- // For non-rail items every material slot turns green or red.
- if(plan.Item!="STONERAIL_RAIL"&&preview!=null){foreach(MeshRenderer r in preview.GetComponentsInChildren<MeshRenderer>()){var m=new Material[r.sharedMaterials.Length];for(int i=0;i<m.Length;i++)m[i]=plan.Valid?green:red;r.sharedMaterials=m;}}
+ // For non-rail items and refused rails every material slot turns green or red.
+ if((plan.Item!="STONERAIL_RAIL"||!plan.Valid)&&preview!=null){foreach(MeshRenderer r in preview.GetComponentsInChildren<MeshRenderer>()){var m=new Material[r.sharedMaterials.Length];for(int i=0;i<m.Length;i++)m[i]=plan.Valid?green:red;r.sharedMaterials=m;}}
 }
 public void HidePreview(){if(preview!=null){DestroyModel(preview);preview=null;}plugin.PlacementHint="";}
 /// <summary>
