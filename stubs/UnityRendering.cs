@@ -12,13 +12,8 @@ namespace UnityEngine
         Vector3[] verts = new Vector3[0], norms = new Vector3[0];
         List<int[]> subs = new List<int[]> { new int[0] };
 
-        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
-        public int[] triangles
-        {
-            get => subs.SelectMany(s => s).ToArray();
-            set { subs = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); }
-        }
+        public Vector3[] vertices => (Vector3[])verts.Clone();
+        public int[] triangles => subs.SelectMany(s => s).ToArray();
         public int subMeshCount
         {
             get => subs.Count;
@@ -41,20 +36,6 @@ namespace UnityEngine
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
         }
-        // Area-weighted vertex normals: each triangle adds its (unnormalised) cross product.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            foreach (var s in subs)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 c = Vector3.Cross(verts[s[i + 1]] - verts[s[i]], verts[s[i + 2]] - verts[s[i]]);
-                    n[s[i]] += c; n[s[i + 1]] += c; n[s[i + 2]] += c;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
-        }
-        public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; subs = new List<int[]> { new int[0] }; bounds = default; }
         internal override Object CloneObject()
         {
             var m = new Mesh { name = name, hideFlags = hideFlags, verts = verts, norms = norms, bounds = bounds };

@@ -10,8 +10,6 @@ namespace NorlaLia.Host;
 // databases, the level and the players.
 public sealed partial class HostGame
 {
-    static readonly int[] BoxTriangles = { 1, 3, 5, 3, 7, 5, 0, 4, 2, 2, 4, 6, 2, 6, 3, 3, 6, 7, 0, 1, 4, 1, 5, 4, 4, 5, 6, 5, 7, 6, 0, 2, 1, 1, 2, 3 };
-
     // As BepInEx does: every [BepInPlugin] class of the plug-in goes onto one kept GameObject.
     static void LoadPlugins()
     {
@@ -129,17 +127,14 @@ public sealed partial class HostGame
         return go;
     }
 
-    // A box mesh built by hand (8 corners; corner i has +x for bit 0, +y for bit 1, +z for bit 2).
+    // A box mesh centred on its object, built with the plug-in's own RailMesh.
     static GameObject Model(string name, Vector3 size, Transform parent)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
-        var corners = new Vector3[8];
-        for (int i = 0; i < 8; i++)
-            corners[i] = new Vector3((i & 1) == 0 ? -size.x : size.x, (i & 2) == 0 ? -size.y : size.y, (i & 4) == 0 ? -size.z : size.z) * 0.5f;
-        var mesh = new Mesh { name = name, vertices = corners, triangles = BoxTriangles };
-        mesh.RecalculateBounds(); mesh.RecalculateNormals();
-        go.AddComponent<MeshFilter>().sharedMesh = mesh;
+        var mesh = new RailMesh(1);
+        mesh.Box(Vector3.zero, size, Quaternion.identity, 0);
+        go.AddComponent<MeshFilter>().sharedMesh = mesh.Finish(name);
         go.AddComponent<MeshRenderer>();
         return go;
     }
