@@ -18,10 +18,8 @@ namespace UnityEngine
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
-        public static Vector3 left => new Vector3(-1, 0, 0);
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
-        public static Vector3 back => new Vector3(0, 0, -1);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -67,7 +65,6 @@ namespace UnityEngine
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
         // Unity's order: Z first, then X, then Y.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
         public Vector3 eulerAngles
         {
             get
@@ -104,7 +101,6 @@ namespace UnityEngine
             Vector3 y = Vector3.Cross(z, x);
             return FromBasis(x, y, z);
         }
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         // Rotation whose matrix has the columns x, y, z (orthonormal).
         internal static Quaternion FromBasis(Vector3 x, Vector3 y, Vector3 z)
         {
@@ -164,7 +160,6 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Vector3 x = q * new Vector3(s.x, 0, 0), y = q * new Vector3(0, s.y, 0), z = q * new Vector3(0, 0, s.z);
@@ -219,8 +214,8 @@ namespace UnityEngine
         public Vector3 center;
         Vector3 ext;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; ext = size * 0.5f; }
-        public Vector3 size { get => ext * 2; set => ext = value * 0.5f; }
-        public Vector3 extents { get => ext; set => ext = value; }
+        public Vector3 size => ext * 2;
+        public Vector3 extents => ext;
         public Vector3 min => center - ext;
         public Vector3 max => center + ext;
         public void Encapsulate(Vector3 p)
@@ -228,34 +223,20 @@ namespace UnityEngine
             Vector3 a = Vector3.Min(min, p), b = Vector3.Max(max, p);
             center = (a + b) * 0.5f; ext = (b - a) * 0.5f;
         }
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public bool Contains(Vector3 p)
-        {
-            Vector3 a = min, b = max;
-            return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z;
-        }
     }
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity;
-        public static readonly float Epsilon = float.Epsilon;
+        public const float PI = (float)Math.PI, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity;
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0, 1);
         public static float Abs(float v) => Math.Abs(v);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Sign(float v) => v >= 0 ? 1 : -1;
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
-        public static float Acos(float v) => (float)Math.Acos(v);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
     }
 
@@ -529,8 +510,7 @@ namespace UnityEngine
             par = p;
             p?.kids.Add(this);
         }
-        public Transform parent { get => par; set => SetParent(value); }
-        public void SetParent(Transform p) => SetParent(p, true);
+        public Transform parent => par;
         public void SetParent(Transform p, bool worldPositionStays)
         {
             for (Transform t = p; t != null; t = t.par) if (t == this) throw new InvalidOperationException("A transform cannot be parented under itself.");
@@ -555,21 +535,18 @@ namespace UnityEngine
             get => par == null ? lr : par.rotation * lr;
             set => lr = par == null ? value : Quaternion.Inverse(par.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 lossyScale => par == null ? ls : Vector3.Scale(par.lossyScale, ls);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Transform root { get { Transform t = this; while (t.par != null) t = t.par; return t; } }
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             if (relativeTo == Space.Self) lr = lr * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void Rotate(Vector3 eulers) => lr = lr * Quaternion.Euler(eulers);
         public Matrix4x4 localToWorldMatrix
         {
             get { Matrix4x4 m = Matrix4x4.TRS(lp, lr, ls); return par == null ? m : par.localToWorldMatrix * m; }

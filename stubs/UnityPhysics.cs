@@ -106,7 +106,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public static class Physics
@@ -126,15 +125,6 @@ namespace UnityEngine
                 if (c.Ray(origin, d, out float t, out Vector3 n) && t <= maxDistance)
                     hits.Add(new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = c });
             return hits.ToArray();
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            bool any = false;
-            foreach (var h in RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
-                if (!any || h.distance < hitInfo.distance) { hitInfo = h; any = true; }
-            return any;
         }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

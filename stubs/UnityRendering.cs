@@ -70,20 +70,9 @@ namespace UnityEngine
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public Shader shader;
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            colors = new Dictionary<string, Color>(source.colors);
-            floats = new Dictionary<string, float>(source.floats);
-        }
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         public void SetColor(string name, Color value) => colors[name] = value;
-        // An unset colour reads as the shader's default (white) for its own properties, else black.
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : HasProperty(name) ? new Color(1, 1, 1) : new Color(0, 0, 0, 0);
         public void SetFloat(string name, float value) => floats[name] = value;
-        string MainColor => HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
-        internal override Object CloneObject() => new Material(this) { hideFlags = hideFlags };
     }
 
     public class MaterialPropertyBlock
