@@ -142,7 +142,7 @@ namespace NorlaLia {
     }
     [Serializable]
     public sealed class RailState {
-        public int Protocol = 5, Revision, NextId = 1;
+        public int Protocol = RailProtocol.Current, Revision, NextId = 1;
         public string Session = "", World = "test";
         public float Speed = 3; public int CartCapacity = 120;
         public List<RailSegment> Rails = new List<RailSegment>();
@@ -161,16 +161,16 @@ namespace NorlaLia {
             Planks = Planks ?? new List<RailPlank>();
         }
         public bool Valid() {
-            // Session must be exactly 32 hex digits in Guid "N" form. Protocol must match the 5
-            // set in the field default.
+            // Session must be exactly 32 hex digits in Guid "N" form. Protocol must match
+            // RailProtocol.Current.
             if (World == null || World.Length < 1 || World.Length > 256 ||
-                Protocol != 5 || Session == null || Session.Length != 32 ||
+                Protocol != RailProtocol.Current || Session == null || Session.Length != 32 ||
                 !Guid.TryParseExact(Session, "N", out _) || NextId < 1 || Revision < 0 ||
                 !Scalar.Finite(Speed) || Speed < .25f || Speed > 6 ||
                 CartCapacity < 1 || CartCapacity > 10000 ||
                 Rails == null || Carts == null ||
                 Planks == null || Rails.Count > 256 || Carts.Count > 16 ||
-                Planks.Count > 128) return false;
+                Planks.Count > RailPlankRules.Limit) return false;
             var ids = new HashSet<int>();
             foreach (var r in Rails) {
                 // Rails, carts and planks share one ID set, so an ID may appear only once across

@@ -47,7 +47,7 @@ namespace NorlaLia
 
         /// <summary>
         /// Each reader must read the same fields in the same order as its writer. Client and host
-        /// agree on this only through protocol number 5.
+        /// agree on this only through RailProtocol.Current.
         /// </summary>
         private static void InstallSerializers()
         {
@@ -86,7 +86,7 @@ namespace NorlaLia
             if (NetworkClient.isConnected && NetworkClient.ready && plugin.InLevel && !NetworkServer.active && Time.unscaledTime >= nextHello)
             {
                 nextHello = Time.unscaledTime + (connected ? 10f : 3f);
-                NetworkClient.Send(new RailRequest { Protocol = 5, Action = ActionKind.Hello });
+                NetworkClient.Send(new RailRequest { Protocol = RailProtocol.Current, Action = ActionKind.Hello });
             }
             if (NetworkServer.active && plugin.ServerState != null)
             {
@@ -114,7 +114,7 @@ namespace NorlaLia
             if (state == null) { plugin.Notify("Brak połączenia z kolejką hosta. Wszyscy gracze muszą mieć tę samą wersję moda."); return; }
             RailRequest request = new RailRequest
             {
-                Protocol = 5,
+                Protocol = RailProtocol.Current,
                 Sequence = ++sendSequence,
                 Revision = state.Revision,
                 Session = state.Session,
@@ -142,7 +142,7 @@ namespace NorlaLia
         private void OnRequest(NetworkConnectionToClient connection, RailRequest m)
         {
             if (connection == null || !connection.isAuthenticated || !connection.isReady) return;
-            if (m.Protocol != 5) { Notice(connection, "Niezgodna wersja SYRIVIO Kolejka. Zainstaluj taką samą paczkę jak host."); return; }
+            if (m.Protocol != RailProtocol.Current) { Notice(connection, "Niezgodna wersja SYRIVIO Kolejka. Zainstaluj taką samą paczkę jak host."); return; }
             Peer peer;
             if (m.Action == ActionKind.Hello)
             {

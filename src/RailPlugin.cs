@@ -213,7 +213,7 @@ namespace NorlaLia
             var state = ServerState;
             // Requests from a mismatched protocol or from a previous session are dropped silently.
             if (!NetworkServer.active || !InLevel || state == null || p == null || p.InventorySystem == null || p.PlayerStats == null || p.PlayerStats.isDead || !p.IsAvailable || p.PlayerEquipment.HasCarriable() ||
-                m.Protocol != 5 || m.Session != state.Session || !Enum.IsDefined(typeof(ActionKind), m.Action)) return;
+                m.Protocol != RailProtocol.Current || m.Session != state.Session || !Enum.IsDefined(typeof(ActionKind), m.Action)) return;
             // Item is capped at 128 characters, and non-finite coordinates are rejected before any
             // distance maths.
             if (m.Item != null && m.Item.Length > 128 || !Convert3.Core(m.Position).Finite || !Scalar.Finite(m.Yaw)) return;
@@ -232,8 +232,8 @@ namespace NorlaLia
                 // placed.
                 if (!p.InventorySystem.ServerRemoveItemFromSlot(m.Number, 1)) return;
                 int id = state.NextId++;
-                if (m.Item == "STONERAIL_RAIL") { plan.Segment.Id = id; state.Rails.Add(plan.Segment); }
-                else if (m.Item == "STONERAIL_CART") state.Carts.Add(new RailCart { Id = id, Rail = plan.Track, Distance = plan.Distance, Direction = plan.Direction, Cargo = new CargoStore { Capacity = state.CartCapacity } });
+                if (m.Item == RailCrafting.RailItem) { plan.Segment.Id = id; state.Rails.Add(plan.Segment); }
+                else if (m.Item == RailCrafting.CartItem) state.Carts.Add(new RailCart { Id = id, Rail = plan.Track, Distance = plan.Distance, Direction = plan.Direction, Cargo = new CargoStore { Capacity = state.CartCapacity } });
                 else { plan.Plank.Id = id; state.Planks.Add(plan.Plank); }
                 Changed(); return;
             }
@@ -322,13 +322,13 @@ namespace NorlaLia
             {
                 // Carts on the removed rail are returned together with their cargo. ToArray is
                 // needed because the list is changed inside the loop.
-                foreach (var c in ServerState.Carts.Where(c => c.Rail == rail.Id).ToArray()) { Recover(p, "STONERAIL_CART", c.Cargo); ServerState.Carts.Remove(c); }
-                Recover(p, "STONERAIL_RAIL", null); ServerState.Rails.Remove(rail);
+                foreach (var c in ServerState.Carts.Where(c => c.Rail == rail.Id).ToArray()) { Recover(p, RailCrafting.CartItem, c.Cargo); ServerState.Carts.Remove(c); }
+                Recover(p, RailCrafting.RailItem, null); ServerState.Rails.Remove(rail);
                 // Every remaining cart is stopped because the track layout changed under it.
                 foreach (var c in ServerState.Carts) { c.Running = false; c.StopReason = "Zmieniono tor"; }
             }
-            else if (cart != null) { Recover(p, "STONERAIL_CART", cart.Cargo); ServerState.Carts.Remove(cart); }
-            else { Recover(p, "STONERAIL_PLANK", null); ServerState.Planks.Remove(plank); }
+            else if (cart != null) { Recover(p, RailCrafting.CartItem, cart.Cargo); ServerState.Carts.Remove(cart); }
+            else { Recover(p, RailCrafting.PlankItem, null); ServerState.Planks.Remove(plank); }
             Changed();
         }
 
@@ -336,9 +336,9 @@ namespace NorlaLia
         {
             // Every item that might be returned needs a pickable prefab, because an item that does
             // not fit in the inventory is dropped on the ground.
-            var items = new List<string> { rail != null ? "STONERAIL_RAIL" : cart != null ? "STONERAIL_CART" : "STONERAIL_PLANK" };
+            var items = new List<string> { rail != null ? RailCrafting.RailItem : cart != null ? RailCrafting.CartItem : RailCrafting.PlankItem };
             if (cart != null) items.AddRange(cart.Cargo.Items.Keys);
-            if (rail != null) foreach (var c in ServerState.Carts.Where(c => c.Rail == rail.Id)) { items.Add("STONERAIL_CART"); items.AddRange(c.Cargo.Items.Keys); }
+            if (rail != null) foreach (var c in ServerState.Carts.Where(c => c.Rail == rail.Id)) { items.Add(RailCrafting.CartItem); items.AddRange(c.Cargo.Items.Keys); }
             return items.All(id => Bridge.Item(id)?.pickableItemPrefab != null);
         }
 

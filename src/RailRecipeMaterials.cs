@@ -87,7 +87,7 @@ namespace NorlaLia
 
         private static bool IsRemapped(string itemId)
         {
-            return itemId == "IRON" || itemId == "EMERALD";
+            return itemId == RailCrafting.IronItem || itemId == RailCrafting.EmeraldItem;
         }
 
         private static void Consider(ItemPerWorldDataSO table, string baseId, string mapId, ref ItemDataSO selected, ref bool conflict)

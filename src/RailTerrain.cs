@@ -39,7 +39,7 @@ namespace NorlaLia
         {
             RailPlan plan = new RailPlan { Item = item, Position = aimed, Yaw = yaw };
             if (state == null || !RailCrafting.IsProduct(item) || !Convert3.Core(aimed).Finite || !Scalar.Finite(yaw)) { plan.Reason = "Brak gotowego świata"; return plan; }
-            if (item == "STONERAIL_CART")
+            if (item == RailCrafting.CartItem)
             {
                 RailSegment segment = null;
                 float best = 0.8f, distance = 0;
@@ -59,12 +59,12 @@ namespace NorlaLia
                 plan.Valid = state.Carts.Count < 16; if (!plan.Valid) plan.Reason = "Limit 16 wagoników";
                 return plan;
             }
-            if (item == "STONERAIL_PLANK")
+            if (item == RailCrafting.PlankItem)
             {
                 RailPlank plank; bool existing;
                 // The reason is inferred from the count: at 128 planks it reports the limit,
                 // otherwise a duplicate.
-                if (!RailPlankRules.TryPlan(state, Convert3.Core(aimed), yaw, out plank, out existing)) { plan.Reason = state.Planks.Count >= 128 ? "Limit 128 desek" : "W tym miejscu już jest deska"; return plan; }
+                if (!RailPlankRules.TryPlan(state, Convert3.Core(aimed), yaw, out plank, out existing)) { plan.Reason = state.Planks.Count >= RailPlankRules.Limit ? "Limit 128 desek" : "W tym miejscu już jest deska"; return plan; }
                 plan.Plank = plank; plan.Position = Convert3.Unity(plank.Position); plan.Yaw = plank.Yaw;
                 Vector3 floor;
                 if (!existing && (!Floor(plan.Position, 1.2f, 1.4f, out floor) || Mathf.Abs(floor.y - plank.Position.Y) > 0.8f)) { plan.Reason = "Postaw deskę na podłożu"; return plan; }

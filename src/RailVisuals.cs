@@ -81,7 +81,7 @@ static bool LocalBounds(GameObject root,out Bounds bounds)
 }
 Transform PlankSource()
 {
- var it=plugin.Bridge.Item("WOODENPLANK");if(it==null||it.visualItemPrefabs==null)return null;
+ var it=plugin.Bridge.Item(RailCrafting.WoodItem);if(it==null||it.visualItemPrefabs==null)return null;
  foreach(var prefab in it.visualItemPrefabs)if(prefab!=null&&prefab.GetComponentsInChildren<MeshFilter>(true).Any(f=>f.sharedMesh!=null))return prefab.transform;
  return null;
 }
@@ -104,7 +104,7 @@ GameObject PlankVisual(Transform parent)
      bool longAxisX=b.size.x>b.size.z*1.15f;
      // Scales to 1.4 wide, 2.4 long and 0.1 thick, matching the fallback and the plank collider. A
      // long X axis is scaled to 2.4 and then turned 90° onto Z.
-     float along=(longAxisX?2.4f:1.4f)/b.size.x,height=Mathf.Clamp(.1f/b.size.y,.05f,6),across=(longAxisX?1.4f:2.4f)/b.size.z;
+     float along=(longAxisX?RailPlankRules.Length:RailPlankRules.Width)/b.size.x,height=Mathf.Clamp(RailPlankRules.Thickness/b.size.y,.05f,6),across=(longAxisX?RailPlankRules.Width:RailPlankRules.Length)/b.size.z;
      Vector3 scale=new Vector3(along,height,across);var rot=longAxisX?Quaternion.Euler(0,90,0):Quaternion.identity;
      model.transform.localScale=scale;model.transform.localRotation=rot;var scaledCenter=rot*Vector3.Scale(scale,new Vector3(b.center.x,0,b.center.z));
      // Centers the model horizontally and puts its top surface at y=0.
@@ -115,21 +115,21 @@ GameObject PlankVisual(Transform parent)
   }
  }
  catch(Exception e){plugin.LogError("Model deski z gry",e);} 
- var fallback=new RailMesh(2);fallback.Box(new Vector3(0,-.05f,0),new Vector3(1.4f,.1f,2.4f),Quaternion.identity,0);foreach(float x in new[]{-.42f,0,.42f})fallback.Box(new Vector3(x,.01f,0),new Vector3(.025f,.015f,2.304f),Quaternion.identity,0);return MeshObject("deska",fallback,parent,wood);
+ var fallback=new RailMesh(2);fallback.Box(new Vector3(0,-.05f,0),new Vector3(RailPlankRules.Width,RailPlankRules.Thickness,RailPlankRules.Length),Quaternion.identity,0);foreach(float x in new[]{-.42f,0,.42f})fallback.Box(new Vector3(x,.01f,0),new Vector3(.025f,.015f,2.304f),Quaternion.identity,0);return MeshObject("deska",fallback,parent,wood);
 }
 public GameObject ItemModel(string id,Transform parent)
 {
  Ensure();GameObject root;
- if(id=="STONERAIL_RAIL")
+ if(id==RailCrafting.RailItem)
  {
   // A straight 1.6-long track of 9 points 0.2 apart, centered on the origin.
   RailSegment seg=new RailSegment{Points=new V3[9]};for(int i=0;i<9;i++)seg.Points[i]=new V3(0,0,i*.2f-.8f);root=MeshObject("rail item",Track(seg),parent,wood,iron);
  }
- else if(id=="STONERAIL_CART"){root=Cart(parent);}
+ else if(id==RailCrafting.CartItem){root=Cart(parent);}
  else
  {
   // Raises the plank by half its 0.1 thickness, because its top sits at y=0.
-  root=new GameObject("SYRIVIO deska item");root.layer=2;root.transform.SetParent(parent,false);var plank=PlankVisual(root.transform);if(plank!=null)plank.transform.localPosition+=Vector3.up*(.1f*.5f);
+  root=new GameObject("SYRIVIO deska item");root.layer=2;root.transform.SetParent(parent,false);var plank=PlankVisual(root.transform);if(plank!=null)plank.transform.localPosition+=Vector3.up*(RailPlankRules.Thickness*.5f);
  }
  root.transform.localScale=Vector3.one*.35f;return root;
 }
@@ -141,7 +141,7 @@ static void Target(GameObject go,RailTargetKind kind,int id)
  go.layer=0;
  var c=go.AddComponent<RailHitTarget>();c.Kind=kind;c.Id=id;
  if(kind==RailTargetKind.Rail){go.AddComponent<MeshCollider>().sharedMesh=go.GetComponent<MeshFilter>().sharedMesh;}
- else if(kind==RailTargetKind.Plank){var b=go.AddComponent<BoxCollider>();b.center=new Vector3(0,-.05f,0);b.size=new Vector3(1.4f,.1f,2.4f);}
+ else if(kind==RailTargetKind.Plank){var b=go.AddComponent<BoxCollider>();b.center=new Vector3(0,-.05f,0);b.size=new Vector3(RailPlankRules.Width,RailPlankRules.Thickness,RailPlankRules.Length);}
  else{var b=go.AddComponent<BoxCollider>();b.center=new Vector3(0,.65f,0);b.size=new Vector3(1.2f,1.25f,1.85f);}
 }
 public void Update()
@@ -167,8 +167,8 @@ public void Update()
   // it.
   body.Object.transform.position=NetworkServer.active?wp:Vector3.Lerp(body.Object.transform.position,wp,Mathf.Min(1,Time.deltaTime*20));
   body.Object.transform.rotation=Quaternion.Slerp(body.Object.transform.rotation,q,Mathf.Min(1,Time.deltaTime*15));
-  // Degrees = distance / 0.21 radius × 57.29578, so 0.21 of travel turns a wheel 57.3°.
-  if(c.Running)foreach(Transform child in body.Object.transform)if(child.name=="SYRIVIO wheel")child.Rotate(Vector3.right,delta/.21f*57.29578f*c.Direction,Space.Self);
+  // Degrees = distance / 0.21 radius × Mathf.Rad2Deg, so 0.21 of travel turns a wheel 57.3°.
+  if(c.Running)foreach(Transform child in body.Object.transform)if(child.name=="SYRIVIO wheel")child.Rotate(Vector3.right,delta/.21f*Mathf.Rad2Deg*c.Direction,Space.Self);
   Health(body,c.Health);
  }
  foreach(int id in new List<int>(objects.Keys))if(!seen.Contains(id)){DestroyModel(objects[id].Object);objects.Remove(id);}
@@ -192,16 +192,16 @@ void PreviewPlacement()
  if(!RailTerrain.Aim(plugin.LocalPlayer,4.5f,out RaycastHit hit))return;
  var plan=RailTerrain.Plan(plugin.ViewState,plugin.SelectedItem,hit.point,plugin.LocalPlayer.fpsCameraTarget.eulerAngles.y);
  plugin.PlacementHint=plan.Valid?"LPM — postaw "+RailCrafting.Label(plan.Item):plan.Reason;
- if(plan.Item=="STONERAIL_PLANK")
+ if(plan.Item==RailCrafting.PlankItem)
  {preview=new GameObject("SYRIVIO deska preview");PlankVisual(preview.transform);preview.transform.position=plan.Position;preview.transform.rotation=Quaternion.Euler(0,plan.Yaw,0);}
- else if(plan.Item=="STONERAIL_RAIL"&&plan.Segment!=null&&plan.Valid){preview=MeshObject("preview",Track(plan.Segment),null,green,green);}
+ else if(plan.Item==RailCrafting.RailItem&&plan.Segment!=null&&plan.Valid){preview=MeshObject("preview",Track(plan.Segment),null,green,green);}
  else
  {
-  preview=plan.Item=="STONERAIL_CART"?Cart(null):ItemModel("STONERAIL_RAIL",null);preview.transform.position=plan.Position;preview.transform.rotation=Quaternion.Euler(0,plan.Yaw,0);
-  if(plan.Item=="STONERAIL_CART"&&plan.Track!=0){var track=plugin.ViewState.Track(plan.Track);V3 tangent;V3 p=track.Sample(plan.Distance,out tangent);preview.transform.rotation=Quaternion.LookRotation(Convert3.Unity(tangent)*plan.Direction,Vector3.up);}
+  preview=plan.Item==RailCrafting.CartItem?Cart(null):ItemModel(RailCrafting.RailItem,null);preview.transform.position=plan.Position;preview.transform.rotation=Quaternion.Euler(0,plan.Yaw,0);
+  if(plan.Item==RailCrafting.CartItem&&plan.Track!=0){var track=plugin.ViewState.Track(plan.Track);V3 tangent;V3 p=track.Sample(plan.Distance,out tangent);preview.transform.rotation=Quaternion.LookRotation(Convert3.Unity(tangent)*plan.Direction,Vector3.up);}
  }
  // For non-rail items and refused rails every material slot turns green or red.
- if((plan.Item!="STONERAIL_RAIL"||!plan.Valid)&&preview!=null){foreach(MeshRenderer r in preview.GetComponentsInChildren<MeshRenderer>()){var m=new Material[r.sharedMaterials.Length];for(int i=0;i<m.Length;i++)m[i]=plan.Valid?green:red;r.sharedMaterials=m;}}
+ if((plan.Item!=RailCrafting.RailItem||!plan.Valid)&&preview!=null){foreach(MeshRenderer r in preview.GetComponentsInChildren<MeshRenderer>()){var m=new Material[r.sharedMaterials.Length];for(int i=0;i<m.Length;i++)m[i]=plan.Valid?green:red;r.sharedMaterials=m;}}
 }
 public void HidePreview(){if(preview!=null){DestroyModel(preview);preview=null;}plugin.PlacementHint="";}
 /// <summary>
