@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace NorlaLia {
     public sealed class GameBridge {
-        private readonly System.Collections.Generic.HashSet<string> resources =
-            new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+        private readonly HashSet<string> resources =
+            new HashSet<string>(StringComparer.Ordinal);
         private readonly RailPlugin plugin;
         private float nextScan;
         private static readonly FieldInfo clustersField =
@@ -90,8 +90,7 @@ namespace NorlaLia {
             if (inventory == null || item == null || stackSizeMethod == null) return 0;
             int stack = (int)stackSizeMethod.Invoke(inventory, new object[] { item });
             long room = 0;
-            foreach (var slotValue in inventory.InventoryEntries) {
-                var slot = slotValue;
+            foreach (var slot in inventory.InventoryEntries) {
                 if (!slot.slotParameters.CanReceiveItem(item.itemID)) continue;
                 if (slot.IsEmpty) room += stack;
                 else if (slot.itemID == item.itemID && item.isStackable)

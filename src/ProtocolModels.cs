@@ -364,7 +364,7 @@ namespace NorlaLia {
                 for (int n = 0; n < 2; n++) {
                     // Two ends join when they are within 0.035 of each other and face each other
                     // (dot below -.65). The first match in list order wins.
-                    if (V3.Distance(current.End(side), r.End(n)) < RailGraph.JoinTolerance && HorizontalDot(current.Outward(side),r.Outward(n))<-.65f) {
+                    if (V3.Distance(current.End(side), r.End(n)) < JoinTolerance && HorizontalDot(current.Outward(side),r.Outward(n))<-.65f) {
                         nextSide = n; return r;
                     }
                 }

@@ -44,8 +44,8 @@ namespace NorlaLia
         }
 
         /// <summary>
-        /// Rejestruje przedmioty w bazie ItemManagera, gdy jest już gotowy,
-        /// a jeśli CraftManager istnieje, dopisuje też recepty do jego bazy.
+        /// Registers the items in ItemManager's database once it is ready,
+        /// and if CraftManager exists, also adds the recipes to its database.
         /// </summary>
         public static void Ensure()
         {

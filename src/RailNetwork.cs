@@ -125,7 +125,6 @@ namespace NorlaLia
                 Position = position,
                 Yaw = yaw
             };
-            // Host nie ma własnego połączenia klienckiego. Obsługuję żądanie lokalnie.
             if (NetworkServer.active)
             {
                 // The host has no client connection, so its requests skip sequence, rate and
@@ -234,7 +233,7 @@ namespace NorlaLia
             if (plugin.ClientState != null && plugin.ClientState.Session == m.Session && m.Sequence <= acceptedSequence) return;
             if (chunks == null || assemblingSession != m.Session || assemblingSequence != m.Sequence)
             {
-                // Starsze fragmenty nie mogą przerwać nowszego snapshotu.
+                // Older chunks must not interrupt a newer snapshot.
                 if (assemblingSession == m.Session && m.Sequence < assemblingSequence) return;
                 chunks = new string[m.Count]; assemblingSession = m.Session; assemblingSequence = m.Sequence;
                 assemblyDeadline = Time.unscaledTime + 5f;

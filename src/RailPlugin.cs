@@ -42,13 +42,13 @@ namespace NorlaLia
         private ConfigEntry<ETerrainMaterialType> hardnessTerrain;
         private float nextEnsure;
         private float nextLog;
-        private HarmonyLib.Harmony harmony;
+        private Harmony harmony;
 
         /// <summary>
         /// When DifficultyManager is missing, the map part is empty and the key is just the scene
         /// name followed by "|".
         /// </summary>
-        public string WorldKey => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + "|" + (DifficultyManager.Instance == null ? "" : DifficultyManager.Instance.MapID);
+        public string WorldKey => SceneManager.GetActiveScene().name + "|" + (DifficultyManager.Instance == null ? "" : DifficultyManager.Instance.MapID);
         public string SelectedItem => LocalPlayer?.PlayerEquipment?.GetCurrentEquippedItemID();
         private readonly Dictionary<ulong, float> nextHit = new Dictionary<ulong, float>();
         private readonly Dictionary<ulong, float> nextOperation = new Dictionary<ulong, float>();
@@ -141,14 +141,14 @@ namespace NorlaLia
                     for (int step = 0; step < 5; step++)
                     {
                         var segment = state.Track(cursor.Rail);
-                        V3 center;
-                        Vector3 p = Convert3.Unity(segment.Sample(cursor.Distance, out center));
-                        if (!RailTerrain.Supported(p) || !RailTerrain.Clearance(p, Convert3.Unity(center)))
+                        V3 tangent;
+                        Vector3 p = Convert3.Unity(segment.Sample(cursor.Distance, out tangent));
+                        if (!RailTerrain.Supported(p) || !RailTerrain.Clearance(p, Convert3.Unity(tangent)))
                         {
                             cart.Running = false; cart.StopReason = "Przeszkoda lub brak podparcia"; changed = true;
                             break;
                         }
-                        // A parked wagonik is an explicit blocker; cheap radius test along the probed path.
+                        // A parked cart is an explicit blocker; cheap radius test along the probed path.
                         if (state.Carts.Any(other => other.Id != cart.Id && V3.Distance(state.CartPosition(other), Convert3.Core(p)) < 1.6f))
                         {
                             cart.Running = false; cart.StopReason = "Wagonik na trasie"; changed = true;

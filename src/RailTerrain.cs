@@ -45,7 +45,7 @@ namespace NorlaLia
                 float best = 0.8f, distance = 0;
                 // Only a segment whose Nearest result is below 0.8 qualifies, and the smallest
                 // wins. Its out value becomes the distance along the track.
-                foreach (RailSegment candidate in state.Rails) { float d; float position = candidate.Nearest(Convert3.Core(aimed), out d); if (position < best) { best = position; segment = candidate; distance = d; } }
+                foreach (RailSegment candidate in state.Rails) { float along; float gap = candidate.Nearest(Convert3.Core(aimed), out along); if (gap < best) { best = gap; segment = candidate; distance = along; } }
                 if (segment == null) { plan.Reason = "Wagonik można postawić tylko na szynach"; return plan; }
                 plan.Track = segment.Id; plan.Distance = distance;
                 V3 railTangent; plan.Position = Convert3.Unity(segment.Sample(distance, out railTangent));
@@ -61,13 +61,13 @@ namespace NorlaLia
             }
             if (item == RailCrafting.PlankItem)
             {
-                RailPlank plank; bool existing;
+                RailPlank plank; bool snapped;
                 // The reason is inferred from the count: at 128 planks it reports the limit,
                 // otherwise a duplicate.
-                if (!RailPlankRules.TryPlan(state, Convert3.Core(aimed), yaw, out plank, out existing)) { plan.Reason = state.Planks.Count >= RailPlankRules.Limit ? "Limit 128 desek" : "W tym miejscu już jest deska"; return plan; }
+                if (!RailPlankRules.TryPlan(state, Convert3.Core(aimed), yaw, out plank, out snapped)) { plan.Reason = state.Planks.Count >= RailPlankRules.Limit ? "Limit 128 desek" : "W tym miejscu już jest deska"; return plan; }
                 plan.Plank = plank; plan.Position = Convert3.Unity(plank.Position); plan.Yaw = plank.Yaw;
                 Vector3 floor;
-                if (!existing && (!Floor(plan.Position, 1.2f, 1.4f, out floor) || Mathf.Abs(floor.y - plank.Position.Y) > 0.8f)) { plan.Reason = "Postaw deskę na podłożu"; return plan; }
+                if (!snapped && (!Floor(plan.Position, 1.2f, 1.4f, out floor) || Mathf.Abs(floor.y - plank.Position.Y) > 0.8f)) { plan.Reason = "Postaw deskę na podłożu"; return plan; }
                 plan.Valid = true; return plan;
             }
             if (state.Rails.Count >= 256) { plan.Reason = "Limit 256 odcinków toru"; return plan; }
@@ -81,7 +81,7 @@ namespace NorlaLia
             else if (!Floor(point, 1.8f, 2f, out point)) { plan.Reason = "Brak podłoża pod szynami"; return plan; }
             Vector3 end = point + (tangent + endTangent).normalized * 2f;
             V3[] curve = RailTerrainProfile.Curve(Convert3.Core(point), Convert3.Core(tangent), Convert3.Core(end), Convert3.Core(endTangent));
-            V3? startEnd3 = start == null ? (V3?)null : start.End(startEnd);
+            V3? startEnd3 = start == null ? null : start.End(startEnd);
             V3[] points; string route;
             if (!RailTerrainProfile.Fit(curve, GroundProbe, startEnd3, null, pitch, out points, out route)) { plan.Reason = route; return plan; }
             // Snaps to another open end within 0.35 of the fitted end. The start segment is

@@ -198,7 +198,7 @@ void PreviewPlacement()
  else
  {
   preview=plan.Item==RailCrafting.CartItem?Cart(null):ItemModel(RailCrafting.RailItem,null);preview.transform.position=plan.Position;preview.transform.rotation=Quaternion.Euler(0,plan.Yaw,0);
-  if(plan.Item==RailCrafting.CartItem&&plan.Track!=0){var track=plugin.ViewState.Track(plan.Track);V3 tangent;V3 p=track.Sample(plan.Distance,out tangent);preview.transform.rotation=Quaternion.LookRotation(Convert3.Unity(tangent)*plan.Direction,Vector3.up);}
+  if(plan.Item==RailCrafting.CartItem&&plan.Track!=0){var track=plugin.ViewState.Track(plan.Track);V3 tangent;track.Sample(plan.Distance,out tangent);preview.transform.rotation=Quaternion.LookRotation(Convert3.Unity(tangent)*plan.Direction,Vector3.up);}
  }
  // For non-rail items and refused rails every material slot turns green or red.
  if((plan.Item!=RailCrafting.RailItem||!plan.Valid)&&preview!=null){foreach(MeshRenderer r in preview.GetComponentsInChildren<MeshRenderer>()){var m=new Material[r.sharedMaterials.Length];for(int i=0;i<m.Length;i++)m[i]=plan.Valid?green:red;r.sharedMaterials=m;}}
